@@ -1,0 +1,9 @@
+using System.Security.Principal;
+
+namespace OmniDock.Services;
+
+public enum StartupState
+{
+    Enabled, Disabled,
+    DisabledByUser, DisabledByPolicy, EnabledByPolicy
+}
