@@ -2159,6 +2159,18 @@ public partial class MainWindow : Window
     private static bool IsDragDistance(Point start, Point current)
         => Math.Abs(current.X - start.X) > 4 || Math.Abs(current.Y - start.Y) > 4;
 
+    private static T? FindVisualChild<T>(DependencyObject? parent) where T : DependencyObject
+    {
+        if (parent == null) return null;
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            if (FindVisualChild<T>(child) is T nested) return nested;
+        }
+        return null;
+    }
+
     private static T? GetItemAtPoint<T>(ItemsControl control, Point point) where T : class
     {
         var el = control.InputHitTest(point) as DependencyObject;

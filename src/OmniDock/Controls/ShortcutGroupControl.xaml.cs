@@ -543,7 +543,7 @@ namespace OmniDock.Controls
             {
                 var paths = AppPickerDialog.Show(mw);
                 foreach (var path in paths)
-                    Vm.AddShortcut(path, isFromFolder: true);
+                    Vm.AddShortcut(path);
             }
             finally { mw?.NotifyMenuClose(); }
         }
@@ -1014,7 +1014,7 @@ namespace OmniDock.Controls
             {
                 var paths = (string[])e.Data.GetData(DataFormats.FileDrop);
                 foreach (var path in paths)
-                    Vm.AddShortcut(path, isFromFolder: false);
+                    Vm.AddShortcut(path);
                 e.Handled = true;
                 return;
             }
@@ -1022,7 +1022,7 @@ namespace OmniDock.Controls
             var url = ExtractUrl(e.Data);
             if (url != null)
             {
-                Vm.AddUrlShortcut(url, null, isFromFolder: false);
+                Vm.AddUrlShortcut(url);
                 e.Handled = true;
             }
         }
@@ -1106,7 +1106,7 @@ namespace OmniDock.Controls
                 try
                 {
                     var res = UrlInputDialog.Show(mw);
-                    if (res is (var url, var name)) Vm.AddUrlShortcut(url, name, isFromFolder: false);
+                    if (res is (var url, var name)) Vm.AddUrlShortcut(url, name);
                 }
                 finally { mw?.NotifyMenuClose(); }
             };

@@ -13,8 +13,8 @@ public static class UrlInputDialog
 
         var urlBox = DialogTheme.MakeTextBox();
         var nameBox = DialogTheme.MakeTextBox();
-        var btnAdd = DialogTheme.MakeButton("追加", isPrimary: true);
-        var btnCancel = DialogTheme.MakeButton("キャンセル");
+        var btnAdd = DialogTheme.MakeButton("追加", isDefault: true);
+        var btnCancel = DialogTheme.MakeButton("キャンセル", isDefault: false);
 
         bool accepted = false;
         btnAdd.Click += (_, _) =>
