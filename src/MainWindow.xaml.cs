@@ -264,6 +264,7 @@ public partial class MainWindow : Window
 
         // Groups carousel
         GroupItemsControl.ItemsSource = _vm.Groups;
+        FolderItemsControl.ItemsSource = _vm.Folders;
 
         GroupItemsControl.LostMouseCapture += (_, ev) =>
         {
@@ -903,7 +904,7 @@ public partial class MainWindow : Window
         if (!IsDragDistance(_dragStartPoint, e.GetPosition(null))) return;
 
         _isDragging = true;
-        DragDrop.DoDragDrop(GadgetItemsControl, _draggingGadget, DragDropEffects.Move);
+        DragDrop.DoDragDrop(GadgetItemsControl, new DataObject(typeof(GadgetItemViewModel), _draggingGadget), DragDropEffects.Move);
         _isDragging = false;
         _draggingGadget = null;
         if (!IsPinned && !SideBar.IsMouseOver) ScheduleCollapse();

@@ -1146,7 +1146,7 @@ namespace OmniDock.Controls
                 {
                     var res = CommandInputDialog.Show(mw);
                     if (res is (var name, var script, var showWindow))
-                        Vm.AddCommandShortcut(name, script, showWindow);
+                        Vm.AddCommandShortcut(script, name, showWindow);
                 }
                 finally { mw?.NotifyMenuClose(); }
             };
@@ -1173,7 +1173,7 @@ namespace OmniDock.Controls
             {
                 var res = CommandInputDialog.Show(mw, s.Label, s.CommandScript, s.ShowCommandWindow);
                 if (res is (var name, var script, var showWindow))
-                    Vm.UpdateCommandShortcut(s, name, script, showWindow);
+                    Vm.UpdateCommandShortcut(s, script, name, showWindow);
             }
             finally { mw?.NotifyMenuClose(); }
         }
