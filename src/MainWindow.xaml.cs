@@ -290,6 +290,8 @@ public partial class MainWindow : Window
                 ApplyDockSide();
             if (ev.PropertyName == nameof(MainViewModel.MonitorTarget))
                 ApplyMonitorTarget();
+            if (ev.PropertyName == nameof(MainViewModel.ShowSystemMonitor) && _vm.ShowSystemMonitor)
+                Dispatcher.BeginInvoke(DispatcherPriority.Loaded, AttachSystemMonitor);
         };
 
         // CollectionChanged: groups — save and subscribe to FolderPath changes

@@ -23,6 +23,7 @@ public partial class SystemMonitorGadget : UserControl
 
     public void AttachService(SystemMonitorService service)
     {
+        if (_service == service) return;
         _service = service;
         _service.Updated += OnUpdated;
     }
