@@ -51,7 +51,7 @@ public partial class TempFileControl : UserControl
             dep = System.Windows.Media.VisualTreeHelper.GetParent(dep);
         }
         _dragStart = e.GetPosition(null);
-        _dragItem = FileList.SelectedItem as TempFileItemViewModel;
+        _dragItem = (dep as ListBoxItem)?.DataContext as TempFileItemViewModel;
     }
 
     private void FileList_PreviewMouseMove(object sender, MouseEventArgs e)
