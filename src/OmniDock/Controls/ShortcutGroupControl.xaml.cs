@@ -160,7 +160,9 @@ namespace OmniDock.Controls
                         or nameof(ShortcutItemViewModel.IsEditingName)
                         or nameof(ShortcutItemViewModel.RunAsAdmin)
                         or nameof(ShortcutItemViewModel.BrowserPath)
-                        or nameof(ShortcutItemViewModel.LaunchFolder))
+                        or nameof(ShortcutItemViewModel.LaunchFolder)
+                        or nameof(ShortcutItemViewModel.Name)
+                        or nameof(ShortcutItemViewModel.ShowCommandWindow))
                     {
                         SetButtonIcon(btn, s);
                         CountTooltipClose(btn);
