@@ -57,7 +57,10 @@ public class TempFileViewModel : GroupItemViewModel
         var fileName = item.FileName;
         string destPath = Path.Combine(destFolder, fileName);
 
-        File.Move(item.FilePath, destPath, false);
+        if (Directory.Exists(item.FilePath))
+            Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(item.FilePath, destPath, false);
+        else
+            File.Move(item.FilePath, destPath, false);
         Items.Remove(item);
     }
 
@@ -65,6 +68,9 @@ public class TempFileViewModel : GroupItemViewModel
     {
         var fileName = item.FileName;
         string destPath = Path.Combine(destFolder, fileName);
-        File.Copy(item.FilePath, destPath, false);
+        if (Directory.Exists(item.FilePath))
+            Microsoft.VisualBasic.FileIO.FileSystem.CopyDirectory(item.FilePath, destPath, false);
+        else
+            File.Copy(item.FilePath, destPath, false);
     }
 }
