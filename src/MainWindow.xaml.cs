@@ -363,7 +363,7 @@ public partial class MainWindow : Window
         RegisterAppBar();
 
         // Monitor management
-        var cursorSource = new MOUSEPOINT { x = (int)(SystemParameters.PrimaryScreenWidth * _dpiScaleX / 2), y = (int)(SystemParameters.PrimaryScreenHeight * _dpiScaleX / 2) };
+        var cursorSource = new POINT { x = (int)(SystemParameters.PrimaryScreenWidth * _dpiScaleX / 2), y = (int)(SystemParameters.PrimaryScreenHeight * _dpiScaleX / 2) };
         _currentMonitorHandle = MonitorFromPoint(cursorSource, 2);
         _currentMonitorPhysRect = QueryMonitorInfo(_currentMonitorHandle).rcMonitor;
 
@@ -1497,12 +1497,12 @@ public partial class MainWindow : Window
     // ─── Win32 structs / imports ───
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MOUSEPOINT { public int x; public int y; }
+    private struct POINT { public int x; public int y; }
 
     [StructLayout(LayoutKind.Sequential)]
     private struct MSLLHOOKSTRUCT
     {
-        public MOUSEPOINT pt;
+        public POINT pt;
         public uint mouseData, flags, time;
         public IntPtr dwExtraInfo;
     }
@@ -1532,10 +1532,10 @@ public partial class MainWindow : Window
     private static extern IntPtr GetModuleHandle(string lpModuleName);
 
     [DllImport("user32.dll")]
-    private static extern IntPtr WindowFromPoint(MOUSEPOINT pt);
+    private static extern IntPtr WindowFromPoint(POINT pt);
 
     [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out MOUSEPOINT lpPoint);
+    private static extern bool GetCursorPos(out POINT lpPoint);
 
     [DllImport("user32.dll", CharSet = CharSet.Auto)]
     private static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
@@ -1550,7 +1550,7 @@ public partial class MainWindow : Window
     private static extern bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
     [DllImport("user32.dll")]
-    private static extern IntPtr MonitorFromPoint(MOUSEPOINT pt, uint dwFlags);
+    private static extern IntPtr MonitorFromPoint(POINT pt, uint dwFlags);
 
     [DllImport("user32.dll", CharSet = CharSet.Auto)]
     private static extern bool GetMonitorInfo(IntPtr hMonitor, ref MONITORINFO lpmi);
@@ -1585,7 +1585,7 @@ public partial class MainWindow : Window
     //  エッジ検出はフック／ポーリングで判定→UI更新は Dispatch する
     //  （フックの戻り値をブロックするとシステム全体のマウス入力が遅延するため）
     // ─────────────────────────────────────────
-    private void CheckHotStripEdge(MOUSEPOINT pt)
+    private void CheckHotStripEdge(POINT pt)
     {
         bool isLeft = _vm?.DockSide == "Left";
         bool invisible = _vm?.HotStripInvisible ?? false;
@@ -1889,7 +1889,7 @@ public partial class MainWindow : Window
 
         var r = moved.Value.rcMonitor;
         _currentMonitorHandle = MonitorFromPoint(
-            new MOUSEPOINT { x = (r.Left + r.Right) / 2, y = (r.Top + r.Bottom) / 2 }, 2);
+            new POINT { x = (r.Left + r.Right) / 2, y = (r.Top + r.Bottom) / 2 }, 2);
         MoveToMonitor(moved.Value);
     }
 
