@@ -363,8 +363,8 @@ public partial class MainWindow : Window
         RegisterAppBar();
 
         // Monitor management
-        var cursorSource = new POINT { x = (int)(SystemParameters.PrimaryScreenWidth * _dpiScaleX / 2), y = (int)(SystemParameters.PrimaryScreenHeight * _dpiScaleX / 2) };
-        _currentMonitorHandle = MonitorFromPoint(cursorSource, 2);
+        var primaryScreenCenter = new POINT { x = (int)(SystemParameters.PrimaryScreenWidth * _dpiScaleX / 2), y = (int)(SystemParameters.PrimaryScreenHeight * _dpiScaleX / 2) };
+        _currentMonitorHandle = MonitorFromPoint(primaryScreenCenter, MONITOR_DEFAULTTONEAREST);
         _currentMonitorPhysRect = QueryMonitorInfo(_currentMonitorHandle).rcMonitor;
 
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
@@ -1889,7 +1889,7 @@ public partial class MainWindow : Window
 
         var r = moved.Value.rcMonitor;
         _currentMonitorHandle = MonitorFromPoint(
-            new POINT { x = (r.Left + r.Right) / 2, y = (r.Top + r.Bottom) / 2 }, 2);
+            new POINT { x = (r.Left + r.Right) / 2, y = (r.Top + r.Bottom) / 2 }, MONITOR_DEFAULTTONEAREST);
         MoveToMonitor(moved.Value);
     }
 
