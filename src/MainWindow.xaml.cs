@@ -1707,16 +1707,16 @@ public partial class MainWindow : Window
         else if (msg == WM_LBUTTONDOWN)
         {
             // クリックされたトップレベルウィンドウが Explorer なら追跡候補にする。
-            IntPtr wnd2 = WindowFromPoint(hook.pt);
-            IntPtr top2 = wnd2 != IntPtr.Zero ? GetAncestor(wnd2, GA_ROOT) : IntPtr.Zero;
-            if (top2 != IntPtr.Zero)
+            IntPtr clickedWnd = WindowFromPoint(hook.pt);
+            IntPtr topLevelWnd = clickedWnd != IntPtr.Zero ? GetAncestor(clickedWnd, GA_ROOT) : IntPtr.Zero;
+            if (topLevelWnd != IntPtr.Zero)
             {
                 var sb = new StringBuilder(64);
-                GetClassName(top2, sb, sb.Capacity);
+                GetClassName(topLevelWnd, sb, sb.Capacity);
                 string cls = sb.ToString();
-                if ((cls == "CabinetWClass" || cls == "ExploreWClass") && GetWindowRect(top2, out var rect))
+                if ((cls == "CabinetWClass" || cls == "ExploreWClass") && GetWindowRect(topLevelWnd, out var rect))
                 {
-                    _explorerDragCandidate = top2;
+                    _explorerDragCandidate = topLevelWnd;
                     _explorerCandidateRect = rect;
                 }
                 else _explorerDragCandidate = IntPtr.Zero;
