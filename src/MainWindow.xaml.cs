@@ -2108,25 +2108,25 @@ public partial class MainWindow : Window
         var sidebar = _vm.SidebarBrush.Color;
         // 背景輝度に応じてレイヤー配色を直接定義する
         double luma = GetRelativeLuminance(sidebar);
-        bool lightSidebar = luma < 0.45;
+        bool darkSidebar = luma < 0.45;
 
-        Color overlayColor = lightSidebar
+        Color overlayColor = darkSidebar
             ? Color.FromRgb(255, 255, 255)
             : Color.FromRgb(0, 0, 0);
 
-        Color alt     = Blend(sidebar, overlayColor, lightSidebar ? 0.06 : 0.05);
-        Color surface = Blend(sidebar, overlayColor, lightSidebar ? 0.11 : 0.08);
-        Color hover   = Blend(sidebar, overlayColor, lightSidebar ? 0.20 : 0.16);
-        Color border  = Blend(sidebar, overlayColor, lightSidebar ? 0.26 : 0.20);
-        Color group   = Blend(sidebar, overlayColor, lightSidebar ? 0.48 : 0.42);
+        Color alt     = Blend(sidebar, overlayColor, darkSidebar ? 0.06 : 0.05);
+        Color surface = Blend(sidebar, overlayColor, darkSidebar ? 0.11 : 0.08);
+        Color hover   = Blend(sidebar, overlayColor, darkSidebar ? 0.20 : 0.16);
+        Color border  = Blend(sidebar, overlayColor, darkSidebar ? 0.26 : 0.20);
+        Color group   = Blend(sidebar, overlayColor, darkSidebar ? 0.48 : 0.42);
 
-        Color textPrimary   = lightSidebar
+        Color textPrimary   = darkSidebar
             ? Color.FromRgb(0xF3, 0xF3, 0xF3)
             : Color.FromRgb(0x1A, 0x1A, 0x1A);
-        Color textSecondary = Blend(sidebar, overlayColor, lightSidebar ? 0.62 : 0.55);
-        Color accent        = Blend(sidebar, overlayColor, lightSidebar ? 0.85 : 0.70);
+        Color textSecondary = Blend(sidebar, overlayColor, darkSidebar ? 0.62 : 0.55);
+        Color accent        = Blend(sidebar, overlayColor, darkSidebar ? 0.85 : 0.70);
 
-        Color danger = lightSidebar
+        Color danger = darkSidebar
             ? Color.FromRgb(0xF1, 0x70, 0x7A)
             : Color.FromRgb(0xC4, 0x2B, 0x1C);
 
