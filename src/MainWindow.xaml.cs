@@ -540,7 +540,6 @@ public partial class MainWindow : Window
     {
         if (SetForegroundWindow(target)) return;
         uint myTid  = GetCurrentThreadId();
-        uint _;
         uint tgtTid = GetWindowThreadProcessId(target, out _);
         if (myTid == tgtTid) return;
         if (AttachThreadInput(myTid, tgtTid, true))
@@ -1761,7 +1760,6 @@ public partial class MainWindow : Window
     private void ApplyHotStripMode()
     {
         bool invisible = _vm.HotStripInvisible;
-        _ = _vm.DockSide == "Left";
 
         HotStrip.Width = invisible ? 0 : 10;
 
