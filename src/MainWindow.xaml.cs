@@ -1005,7 +1005,7 @@ public partial class MainWindow : Window
                     RenderTransform = new ScaleTransform(1.03, 1.03),
                     Effect         = new DropShadowEffect { Color = Colors.Black, BlurRadius = 12, ShadowDepth = 3, Opacity = 0.5 }
                 };
-                PlaceGhostAtMouse(e);
+                PlaceGroupGhostAtMouse(e);
                 DragCanvas.Children.Add(_groupCaptureDragGhost);
             }
             catch { }
@@ -1030,7 +1030,7 @@ public partial class MainWindow : Window
 
     private void UpdateGroupCaptureDrag(MouseEventArgs e)
     {
-        PlaceGhostAtMouse(e);
+        PlaceGroupGhostAtMouse(e);
         int fromIndex = _vm.Groups.IndexOf(_groupCaptureDragItem!);
         int toIndex = GetTargetGroupIndexFromMouseY(
             e.GetPosition(GroupItemsControl).Y);
@@ -1088,7 +1088,7 @@ public partial class MainWindow : Window
             GroupItemsControl.ReleaseMouseCapture();
     }
 
-    private void PlaceGhostAtMouse(MouseEventArgs e)
+    private void PlaceGroupGhostAtMouse(MouseEventArgs e)
     {
         if (_groupCaptureDragGhost == null) return;
         var mousePos = GroupItemsControl.TranslatePoint(
