@@ -18,7 +18,7 @@ internal static class DialogTheme
     public static SolidColorBrush Surface      => Brush("SidebarSurface",        Color.FromRgb(0x2C, 0x2C, 0x3A));
     public static SolidColorBrush SurfaceAlt   => Brush("SidebarSurfaceAlt",     Color.FromRgb(0x37, 0x37, 0x45));
     public static SolidColorBrush TextPrimary  => Brush("SidebarTextPrimary",    Color.FromRgb(0xF3, 0xF3, 0xF3));
-    public static SolidColorBrush TextSecond   => Brush("SidebarTextSecondary",  Color.FromRgb(0x9C, 0x9C, 0xAA));
+    public static SolidColorBrush TextSecondary => Brush("SidebarTextSecondary", Color.FromRgb(0x9C, 0x9C, 0xAA));
     public static SolidColorBrush BorderLine   => Brush("SidebarBorderBrush",    Color.FromRgb(0x4B, 0x4B, 0x58));
 
 
@@ -47,7 +47,7 @@ internal static class DialogTheme
             Text       = text,
             FontSize   = 11,
             Margin     = new Thickness(0, topMargin, 0, 4),
-            Foreground = TextSecond,
+            Foreground = TextSecondary,
         };
     }
 
