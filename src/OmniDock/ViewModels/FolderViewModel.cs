@@ -264,12 +264,12 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
                     }
                     SetItemOrder(path, Items.Select(s => s.Path).ToList()); // explicitno da watcher refresh ne izgubi redosled
                 }
-                StartLoadingIconsAsync();
+                StartLoadingIcons();
             });
         });
     }
 
-    public void StartLoadingIconsAsync()
+    public void StartLoadingIcons()
     {
         foreach (var item in Items)
             _ = LoadItemIconAsync(item);

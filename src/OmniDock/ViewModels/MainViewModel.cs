@@ -481,7 +481,7 @@ public class MainViewModel : ViewModelBase
 
         // アイコン読み込みを最後に開始
         foreach (var svm in Groups.OfType<ShortcutGroupViewModel>())
-            svm.StartLoadingIconsAsync();
+            svm.StartLoadingIcons();
 
         var folderMap = _settings.Folders.ToDictionary(
             d => d.Id, FolderViewModel.FromData);

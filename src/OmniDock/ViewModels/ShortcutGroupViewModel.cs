@@ -437,12 +437,12 @@ public class ShortcutGroupViewModel : GroupItemViewModel, IDisposable
                 _folderOrder = _folderShortcuts.Select(s => s.Path).ToList();
 
                 RebuildShortcuts();
-                StartLoadingIconsAsync();
+                StartLoadingIcons();
             });
         });
     }
 
-    public void StartLoadingIconsAsync()
+    public void StartLoadingIcons()
     {
         foreach (var item in Shortcuts)
             _ = LoadItemIconAsync(item);
