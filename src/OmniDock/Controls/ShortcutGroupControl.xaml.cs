@@ -651,7 +651,7 @@ namespace OmniDock.Controls
             _itemDragFromIndex = Vm.Shortcuts.IndexOf(_itemDragVm);
             _itemDragCurrentTargetIdx = _itemDragFromIndex;
             _itemDragContainer = isIconMode
-                ? (FrameworkElement?)GetButtonForVm(_itemDragVm)
+                ? GetButtonForVm(_itemDragVm)
                 : (DetailPanel.ItemContainerGenerator.ContainerFromItem(_itemDragVm) as FrameworkElement);
 
             if (_itemDragContainer != null)

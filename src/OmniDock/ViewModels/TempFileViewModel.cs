@@ -42,8 +42,7 @@ public class TempFileViewModel : GroupItemViewModel
 
     private static async Task LoadItemIconAsync(TempFileItemViewModel item)
     {
-        var icon = await IconHelper.GetIconAsync(item.FilePath);
-        item.Icon = icon;
+        item.Icon = await IconHelper.GetIconAsync(item.FilePath);
     }
 
 
