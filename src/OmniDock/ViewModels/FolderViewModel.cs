@@ -53,13 +53,13 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
         var node = _orderCacheLru.Find(path);
         if (node != null) _orderCacheLru.Remove(node);
         _orderCacheLru.AddLast(path);
-        // Ograniči keš; trenutni folder se nikad ne izbacuje.
+        // キャッシュの件数を制限する。現在のフォルダ（ルート）は追い出さない。
         while (_orderCacheLru.Count > MaxOrderCacheEntries)
         {
             var first = _orderCacheLru.First;
             if (first == null) break;
             _orderCacheLru.RemoveFirst();
-            if (first.Value == _folderPath) { _orderCacheLru.AddLast(first.Value); continue; } // ne izbacuj root
+            if (first.Value == _folderPath) { _orderCacheLru.AddLast(first.Value); continue; } // ルートは追い出さない
             _itemOrderByPath.Remove(first.Value);
         }
     }
@@ -124,7 +124,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
             {
                 if (_disposed || Volatile.Read(ref _watcherGeneration) != gen) return;
 
-                _watcherRetry?.Stop(); // Nova rearm-zakazivanja poništavaju prethodna
+                _watcherRetry?.Stop(); // 新しい再設定の予約は前の予約を取り消す
                 var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(delay) };
                 timer.Tick += (_, _) =>
                 {
@@ -165,7 +165,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
                 _folderDebounce.Start();
             });
         }
-        catch (InvalidOperationException) { } // dispatcher se ugasio izmedu provere i BeginInvoke-a
+        catch (InvalidOperationException) { } // 確認から BeginInvoke までの間に Dispatcher が終了した
     }
 
     private volatile bool _disposed;
@@ -184,7 +184,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
         _folderDebounce = null;
         _watcherRetry?.Stop();
         _watcherRetry = null;
-        // Poništava i Task.Run rearm koji je krenuo pre nego što je stigao Dispose
+        // Dispose より前に始まった Task.Run の再設定も無効にする
         Interlocked.Increment(ref _watcherGeneration);
         Interlocked.Exchange(ref _folderWatcher, null)?.Dispose();
     }
@@ -210,8 +210,8 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
 
     private void UpdateCanGoBack() => CanGoBack = _folderStack.Count > 0;
 
-    // Enumeracija foldera ide van UI threada; rezultat se
-    // objavljuje samo ako je folder i dalje aktuelan.
+    // フォルダの列挙は UI スレッド外で行い、結果は
+    // そのフォルダがまだ表示中の場合だけ反映する。
     public void RefreshItems()
     {
         if (_disposed) return;
@@ -236,11 +236,11 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
             if (dispatcher == null) return;
             _ = dispatcher.BeginInvoke(() =>
             {
-                if (_disposed || _currentPath != path) return; // zaostali rezultat
+                if (_disposed || _currentPath != path) return; // 古い結果
                 Items.Clear();
                 if (entries != null)
                 {
-                    // Prvo sačuvani redosled, zatim nove stavke po alfabetu
+                    // 保存済みの並び順を先に、新しい項目はその後にアルファベット順
                     var savedOrder = _itemOrderByPath.TryGetValue(path, out var order)
                         ? order
                         : new List<string>();
@@ -262,7 +262,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
                         if (_launchFolderByItemPath.TryGetValue(fp, out var launchFolder)) item.LaunchFolder = launchFolder;
                         Items.Add(item);
                     }
-                    SetItemOrder(path, Items.Select(s => s.Path).ToList()); // explicitno da watcher refresh ne izgubi redosled
+                    SetItemOrder(path, Items.Select(s => s.Path).ToList()); // 監視による再読込で並び順を失わないよう明示的に保存
                 }
                 StartLoadingIcons();
             });
@@ -305,7 +305,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
             item.IsDirectory = result;
     }
 
-    // Postavke stavke čuva se po putanji i prežive ponovno učitavanje foldera.
+    // 項目ごとの設定はパスをキーに保持し、フォルダを読み込み直しても残る。
     public void SetRunAsAdmin(ShortcutItemViewModel item, bool value)
     {
         item.RunAsAdmin = value;
@@ -345,7 +345,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
         var vm = new FolderViewModel
         {
             IsExpanded = d.IsExpanded,
-            _folderPath = d.FolderPath // ↓ FolderPath setter poziva ResetToRoot
+            _folderPath = d.FolderPath // ↓ FolderPath の setter は ResetToRoot を呼ぶ
         };
         if (d.ItemOrder is { Count: > 0 })
             vm.SetItemOrder(d.FolderPath, d.ItemOrder);
