@@ -1774,11 +1774,11 @@ public partial class MainWindow : Window
         try
         {
             if (!_isExpanded) { _groupAreaScreenRect = Rect.Empty; return; }
+            // PointToScreen は物理ピクセルを返すので、右下の角も同じ座標系で求める
             var wpfPos = GroupScrollViewer.PointToScreen(new Point(0, 0));
-            _groupAreaScreenRect = new Rect(
-                wpfPos.X, wpfPos.Y,
-                GroupScrollViewer.ActualWidth,
-                GroupScrollViewer.ActualHeight);
+            var wpfEnd = GroupScrollViewer.PointToScreen(
+                new Point(GroupScrollViewer.ActualWidth, GroupScrollViewer.ActualHeight));
+            _groupAreaScreenRect = new Rect(wpfPos, wpfEnd);
         }
         catch { _groupAreaScreenRect = Rect.Empty; }
     }
