@@ -30,7 +30,7 @@ public partial class SearchGadget : UserControl
         }
 
         SearchBox.Clear();
-        Placeholder.Visibility = Visibility.Visible;
+        Placeholder.Visibility = SearchBox.IsFocused ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void SearchBox_GotFocus(object sender, RoutedEventArgs e)
