@@ -14,7 +14,7 @@ namespace OmniDock.ViewModels;
 
 public class FolderViewModel : GroupItemViewModel, IDisposable
 {
-    public string Id { get; } = Guid.NewGuid().ToString();
+    public string Id { get; private init; } = Guid.NewGuid().ToString();
     public override string GroupType => "Folder";
 
     private string _folderPath = "";
@@ -344,6 +344,7 @@ public class FolderViewModel : GroupItemViewModel, IDisposable
     {
         var vm = new FolderViewModel
         {
+            Id = d.Id,
             IsExpanded = d.IsExpanded,
             _folderPath = d.FolderPath // ↓ FolderPath の setter は ResetToRoot を呼ぶ
         };

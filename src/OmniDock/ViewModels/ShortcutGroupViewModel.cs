@@ -9,7 +9,7 @@ public class ShortcutGroupViewModel : GroupItemViewModel, IDisposable
 {
     public override string GroupType => "Shortcut";
 
-    public string Id { get; } = Guid.NewGuid().ToString();
+    public string Id { get; private init; } = Guid.NewGuid().ToString();
 
     private string _groupName = "お気に入りアプリ";
     public string GroupName
@@ -561,6 +561,7 @@ public class ShortcutGroupViewModel : GroupItemViewModel, IDisposable
     {
         var vm = new ShortcutGroupViewModel
         {
+            Id = d.Id,
             GroupName = d.GroupName,
             IsExpanded = d.IsExpanded
         };
