@@ -530,6 +530,7 @@ public class MainViewModel : ViewModelBase
     {
         ShortcutGroupViewModel vm = new();
         vm.ViewMode = _shortcutViewMode;
+        vm.HideScrollbar = _settings.HideGroupScrollbar;
         int clipIndex = Groups.IndexOf(ClipboardVm);
         if (clipIndex >= 0)
             Groups.Insert(clipIndex, vm);
