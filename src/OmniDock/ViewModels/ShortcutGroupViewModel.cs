@@ -433,8 +433,9 @@ public class ShortcutGroupViewModel : GroupItemViewModel, IDisposable
                         _folderShortcuts.Add(new ShortcutItemViewModel { Path = path, IsFromFolder = true });
                 }
 
-                // _folderOrder を実際の順序に更新（次回起動時も正しく復元されるように）
-                _folderOrder = _folderShortcuts.Select(s => s.Path).ToList();
+                // _folderOrder を実際の順序に更新（次回起動時も正しく復元されるように）。
+                // 列挙できなかったとき（フォルダが一時的に無いなど）は保存済みの順序を残す
+                if (entries != null) _folderOrder = _folderShortcuts.Select(s => s.Path).ToList();
 
                 RebuildShortcuts();
                 StartLoadingIcons();
@@ -548,8 +549,8 @@ public class ShortcutGroupViewModel : GroupItemViewModel, IDisposable
             IsExpanded = IsExpanded
         };
 
-        foreach (var s in _folderShortcuts)
-            data.FolderItemOrder.Add(s.Path);
+        foreach (var path in _folderOrder)
+            data.FolderItemOrder.Add(path);
 
         foreach (var s in _manualShortcuts)
             data.Shortcuts.Add(new ShortcutItem { Path = s.Path, Label = s.Label, RunAsAdmin = s.RunAsAdmin, BrowserPath = s.BrowserPath, LaunchFolder = s.LaunchFolder, CommandScript = s.CommandScript, ShowCommandWindow = s.ShowCommandWindow });
