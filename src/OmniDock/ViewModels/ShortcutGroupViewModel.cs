@@ -431,11 +431,11 @@ public class ShortcutGroupViewModel : GroupItemViewModel, IDisposable
 
                     foreach (var path in entries)
                         _folderShortcuts.Add(new ShortcutItemViewModel { Path = path, IsFromFolder = true });
-                }
 
-                // _folderOrder を実際の順序に更新（次回起動時も正しく復元されるように）。
-                // 列挙できなかったとき（フォルダが一時的に無いなど）は保存済みの順序を残す
-                if (entries != null) _folderOrder = _folderShortcuts.Select(s => s.Path).ToList();
+                    // _folderOrder を実際の順序に更新（次回起動時も正しく復元されるように）。
+                    // 列挙できなかったとき（フォルダが一時的に無いなど）は保存済みの順序を残す
+                    _folderOrder = _folderShortcuts.Select(s => s.Path).ToList();
+                }
 
                 RebuildShortcuts();
                 StartLoadingIcons();
